@@ -39,21 +39,29 @@ public class ConverterTests {
 	[Fact]
 	public void HeaderCommandsFillInfo() {
 		BmsonInfo info = Load("#TITLE Song A", "#ARTIST Someone", "#GENRE Rock", "#BPM 150.5",
-			"#PLAYLEVEL 7", "#RANK 2", "#TOTAL 300").info;
+			"#PLAYLEVEL 7", "#RANK 3", "#TOTAL 300").info;
 		Assert.Equal("Song A", info.title);
 		Assert.Equal("Someone", info.artist);
 		Assert.Equal("Rock", info.genre);
 		Assert.Equal(150.5, info.init_bpm);
 		Assert.Equal(7, info.level);
-		Assert.Equal(2, info.judge_rank);
+		Assert.Equal(125, info.judge_rank);
 		Assert.Equal(300, info.total);
+		// LF line ends and no line break after the last command
+		string path = Write();
+		File.WriteAllText(path, "#TITLE Song\n#BPM 150");
+		string log = "";
+		info = new BMSData().LoadDataFromOldBMS(path, ref log).info;
+		Assert.Equal("Song", info.title);
+		Assert.Equal(150, info.init_bpm);
 	}
 
 	[Fact]
 	public void SoundNotesTakeTheirSlotAndLane() {
 		Bmson json = Load("#WAV01 a.wav", "#WAV02 b.wav",
-			"#00111:00010200", "#00101:01", "#00116:01", "#00118:01", "#00121:01", "#00131:01", "#00111:03");
-		Assert.Equal(new[] { "a.wav", "b.wav" }, json.sound_channels.Select(s => s.name));
+			"#00111:00010200", "#00101:01", "#00116:01", "#00118:01", "#00121:01", "#00131:01", "#00111:03",
+			"#IF 1", "#ENDIF", "#WAV02 c.wav");
+		Assert.Equal(new[] { "a.wav", "c.wav" }, json.sound_channels.Select(s => s.name));
 		Assert.Equal("0:960 1:960c 1:1200 6:960 8:960 11:960", Notes(json.sound_channels[0]));
 		Assert.Equal("1:1440", Notes(json.sound_channels[1]));
 	}
@@ -61,9 +69,9 @@ public class ConverterTests {
 	[Fact]
 	public void MeterTempoAndStopEvents() {
 		Bmson json = Load("#BPM 120", "#BPM01 180.5", "#STOP01 96",
-			"#00002:0.75", "#00103:78", "#00108:0001", "#00109:01");
+			"#00002:0.75", "#00103:c8", "#00108:0001", "#00109:01");
 		Assert.Equal(new[] { 0, 720, 1680 }, json.lines.Select(l => l.y));
-		Assert.Equal(new[] { "720:120", "1200:180.5" }, json.bpm_events.Select(b => b.y + ":" + b.bpm));
+		Assert.Equal(new[] { "720:200", "1200:180.5" }, json.bpm_events.Select(b => b.y + ":" + b.bpm));
 		StopEvent stop = Assert.Single(json.stop_events);
 		Assert.Equal(720, stop.y);
 		Assert.Equal(96, stop.duration);
@@ -71,8 +79,8 @@ public class ConverterTests {
 
 	[Fact]
 	public void LongNotesKeepOnlyTheirStart() {
-		Bmson json = Load("#WAV01 a.wav", "#WAV02 b.wav", "#WAVZZ z.wav", "#LNOBJ ZZ",
-			"#00111:0100ZZ00", "#00251:0202");
+		Bmson json = Load("#WAV01 a.wav", "#WAV02 b.wav", "#WAVZZ z.wav", "#LNOBJ zz",
+			"#00111:0100zz00", "#00251:0202");
 		Assert.Equal("1:960", Notes(json.sound_channels[0]));
 		Assert.Equal("1:1920", Notes(json.sound_channels[1]));
 		Assert.Empty(json.sound_channels[2].notes);

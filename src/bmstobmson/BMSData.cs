@@ -80,29 +80,32 @@ namespace bmstobmson {
 			string filename = file.Substring(file.LastIndexOf('\\') + 1);
 			string fn2 = filename.Substring(0, filename.LastIndexOf('.') + 1);
 			int strp = 0, lcnt=0, isn, ien, es;
-			// Each pass handles one '#' command. The key ends at the first space, or at ':' when
-			// there is no space. The body stops one character before '\n', which drops the '\r' of
-			// CRLF lines.
+			// Each pass handles one '#' command. The key ends at the first space on its line, or at
+			// ':' when there is no space, or at the line's end. The body stops at the line's end,
+			// before the '\r' of CRLF lines.
 			for (; ; lcnt++) {
 				isn = strIn.IndexOf("#", strp);
 				if (isn == -1) break;
-				ien = strIn.IndexOf(" ", isn + 1);
-				if (ien == -1) ien = strIn.IndexOf(":", isn + 1);
-				es = strIn.IndexOf("\n", ien + 1); strp = es;
+				es = strIn.IndexOf("\n", isn + 1); if (es == -1) es = strIn.Length; strp = es;
+				int ee = strIn[es - 1] == '\r' ? es - 1 : es;
+				ien = strIn.IndexOf(" ", isn + 1, ee - isn - 1);
+				if (ien == -1) ien = strIn.IndexOf(":", isn + 1, ee - isn - 1);
+				if (ien == -1) ien = ee;
 				string eff = strIn.Substring(isn + 1, ien - isn - 1).ToUpper();
 				string ehd = strIn.Substring(isn + 1, 3).ToUpper();
-                string extd = eff.Substring(3).ToUpper();
-				string ebd=strIn.Substring(ien+1, es-ien-1-1);
+                string extd = eff.Length > 3 ? eff.Substring(3).ToUpper() : "";
+				string ebd = ien < ee ? strIn.Substring(ien + 1, ee - ien - 1) : "";
 				switch (eff) {
 					case "ARTIST":info.artist = ebd; continue;
 					case "GENRE": info.genre = ebd; continue;
 					case "TITLE":info.title = ebd; continue;
-					case "RANK":info.judge_rank = int.Parse(ebd);continue;
+					// #RANK 0-3 (VERY HARD to EASY) becomes a percentage of NORMAL: 50, 75, 100 or 125.
+					case "RANK":info.judge_rank = 50 + 25 * int.Parse(ebd);continue;
 					case "BPM": info.init_bpm = double.Parse(ebd); continue;
 					case "TOTAL":info.total = double.Parse(ebd);continue;
 					case "PLAYLEVEL":info.level = int.Parse(ebd);continue;
 					case "LNOBJ": {
-                        int ni = To36(ebd);
+                        int ni = To36(ebd.ToUpper());
                         lv[ni] = true;
                         continue;
                     }
@@ -112,6 +115,7 @@ namespace bmstobmson {
 							/*store wav header*/
 							OldFileHeader ohd = new OldFileHeader();
 							ohd.ID = To36(extd); ohd.name = ebd;
+							this.wavHeader.RemoveAll(h => h.ID == ohd.ID);
 							this.wavHeader.Add(ohd);
 							continue;
 						/*BPM header*/
@@ -162,7 +166,7 @@ namespace bmstobmson {
 						int trk = ebd.Length / 2;
 						int ntp;
 						for (int i = 0; i < trk; i++) {//for each note
-							string ncd = ebd.Substring(i * 2, 2);
+							string ncd = ebd.Substring(i * 2, 2).ToUpper();
 							// note conversion
 							ntp = (type == 3) ? To16(ncd) : To36(ncd);
 							
@@ -323,7 +327,6 @@ namespace bmstobmson {
 
 			Dictionary<int, List<Note>> dic= new Dictionary<int, List<Note>>();
 			for (int i = 0; i < this.wavHeader.Count; i++) {
-				// A repeated #WAV id makes Dictionary.Add throw.
 				dic.Add(this.wavHeader[i].ID, new List<Note>());
 			}
 			foreach (WavNote k in this.notes) {
