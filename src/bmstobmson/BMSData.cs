@@ -41,11 +41,11 @@ namespace bmstobmson {
 		/// are handled, so callers upper-case first. Example: "1Z" in base 36 is 1*36+35 = 71, and
 		/// "FF" in base 16 is 255.
 		/// </summary>
-		private int ToXX(char a, char b, int shift) {
+		private int ToXX(char a, char b, int radix) {
 			int ret = 0;
 			ret += a >= 'A' && a <= 'Z' ? a - 'A' + 10 : a - '0';
 
-			ret *= shift;
+			ret *= radix;
 
 			ret += b >= 'A' && b <= 'Z' ? b - 'A' + 10 : b - '0';
 
@@ -67,7 +67,7 @@ namespace bmstobmson {
 		public Bmson LoadDataFromOldBMS(string file, ref string log){
 			List<NotePre> ntIn=new List<NotePre>();
 			//header
-			bool[] lv = new bool[4096];
+			bool[] lnEnd = new bool[4096];
 			int[] st = new int[4096];
 			float[] bpms = new float[4096];
 			int[] ms = new int[1000];
@@ -76,9 +76,9 @@ namespace bmstobmson {
 			// override it.
 			for (int i = 0; i < 1000; i++) ms[i] = 960;
 			string strIn = File.ReadAllText(file);
-			string diricon = file.Substring(0, file.LastIndexOf('\\') + 1);
+			string directory = file.Substring(0, file.LastIndexOf('\\') + 1);
 			string filename = file.Substring(file.LastIndexOf('\\') + 1);
-			string fn2 = filename.Substring(0, filename.LastIndexOf('.') + 1);
+			string baseName = filename.Substring(0, filename.LastIndexOf('.') + 1);
 			int strp = 0, lcnt=0, isn, ien, es;
 			// Each pass handles one '#' command. The key ends at the first space on its line, or at
 			// ':' when there is no space, or at the line's end. The body stops at the line's end,
@@ -106,7 +106,7 @@ namespace bmstobmson {
 					case "PLAYLEVEL":info.level = int.Parse(ebd);continue;
 					case "LNOBJ": {
                         int ni = To36(ebd.ToUpper());
-                        lv[ni] = true;
+                        lnEnd[ni] = true;
                         continue;
                     }
 					default:
@@ -227,7 +227,7 @@ namespace bmstobmson {
 				// search walks back to the previous note on the same lane and keeps a copy of it.
 				// Both originals are set to x=0 and removed later, so the marker itself is
 				// dropped.
-				if (xv > 10 && xv < 50 && lv[ntIn[i].n]) {
+				if (xv > 10 && xv < 50 && lnEnd[ntIn[i].n]) {
 					int j = i; 
 					int x2;
 					do {
@@ -255,7 +255,7 @@ namespace bmstobmson {
 			}
 			
 			// Sweep the waste(x==0) out
-			ntIn.RemoveAll((bkoresa) => bkoresa.x == 0);
+			ntIn.RemoveAll((note) => note.x == 0);
 			ntIn.Sort((a, b) => a.y - b.y);
 			for (int i = 0; i < ntIn.Count; i++) {
 				NotePre x = ntIn[i];
@@ -303,8 +303,8 @@ namespace bmstobmson {
 					}
 				}
 			}
-			log = "bmson name:" + diricon + fn2 + "bmson\nwav defines:" + this.wavHeader.Count + "\nwav notes:" + this.notes.Count + "\nbga defines:" + this.bgaHeader.Count + "\n";
-			return this.ExportJson(diricon + fn2 + "bmson");
+			log = "bmson name:" + directory + baseName + "bmson\nwav defines:" + this.wavHeader.Count + "\nwav notes:" + this.notes.Count + "\nbga defines:" + this.bgaHeader.Count + "\n";
+			return this.ExportJson(directory + baseName + "bmson");
 		}
 		public BmsonInfo info= new BmsonInfo();
         public List<BarLine> lines = new List<BarLine>();
