@@ -93,7 +93,7 @@ namespace bmstobmson {
 				if (ien == -1) ien = ee;
 				string eff = strIn.Substring(isn + 1, ien - isn - 1).ToUpper();
 				string ehd = strIn.Substring(isn + 1, 3).ToUpper();
-                string extd = eff.Length > 3 ? eff.Substring(3).ToUpper() : "";
+                string extd = eff.Length > 3 ? eff.Substring(3) : "";
 				string ebd = ien < ee ? strIn.Substring(ien + 1, ee - ien - 1) : "";
 				switch (eff) {
 					case "ARTIST":info.artist = ebd; continue;
@@ -105,8 +105,7 @@ namespace bmstobmson {
 					case "TOTAL":info.total = double.Parse(ebd);continue;
 					case "PLAYLEVEL":info.level = int.Parse(ebd);continue;
 					case "LNOBJ": {
-                        int ni = To36(ebd.ToUpper());
-                        lnEnd[ni] = true;
+                        lnEnd[To36(ebd.ToUpper())] = true;
                         continue;
                     }
 					default:
@@ -123,8 +122,7 @@ namespace bmstobmson {
 							bpms[To36(extd)] = float.Parse(ebd);
 							continue;
 						case "STO": {
-                            string st2 = eff.Substring(4).ToUpper();
-                            st[To36(st2)] = int.Parse(ebd);
+                            st[To36(eff.Substring(4))] = int.Parse(ebd);
                             continue;
                         }
 						case "BMP":
@@ -164,11 +162,10 @@ namespace bmstobmson {
 						// A body of n two-character ids splits the bar into n equal slots, and id
 						// i lands in slot i.
 						int trk = ebd.Length / 2;
-						int ntp;
 						for (int i = 0; i < trk; i++) {//for each note
 							string ncd = ebd.Substring(i * 2, 2).ToUpper();
 							// note conversion
-							ntp = (type == 3) ? To16(ncd) : To36(ncd);
+							int ntp = (type == 3) ? To16(ncd) : To36(ncd);
 							
 							
 							// disallow note id 00 and bpm id 00
@@ -177,11 +174,10 @@ namespace bmstobmson {
 							// This tracks the highest bar that has a note, so that enough bar
 							// lines get built.
 							mtp = Math.Max(mtp, barNum + (lcnt==0?0:1));
-							NotePre note = new NotePre(type, 0, ntp, barNum, trk, i);
 							
 							
 							
-							ntIn.Add(note);
+							ntIn.Add(new NotePre(type, 0, ntp, barNum, trk, i));
 						
 						}
 					}
@@ -361,11 +357,9 @@ namespace bmstobmson {
             jw.PrettyPrint = true;
             jw.IndentValue = 4;
             LitJson.JsonMapper.ToJson(json, jw);
-			String a = jw.ToString();
 			// The output gets CRLF line endings, tabs in place of 4-space indents, and a UTF-8
 			// byte order mark.
-			a =a.Replace("\n","\r\n");
-			File.WriteAllText(file, a.Replace("    ", "\t"),new UTF8Encoding(true));
+			File.WriteAllText(file, jw.ToString().Replace("\n","\r\n").Replace("    ", "\t"),new UTF8Encoding(true));
 			return json;
 		}
 	}
