@@ -74,7 +74,7 @@ namespace bmstobmson {
 			int mtp = 0;
 			// By default every bar is 960 units long, and a meter command on channel 02 can
 			// override it.
-			for (int i = 0; i < 1000; i++) ms[i] = 960;
+			for (int i = 0; i < ms.Length; i++) ms[i] = 960;
 			string strIn = File.ReadAllText(file);
 			string directory = file.Substring(0, file.LastIndexOf('\\') + 1);
 			string filename = file.Substring(file.LastIndexOf('\\') + 1);
